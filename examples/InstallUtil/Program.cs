@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace ZetafaxExchange.Examples
 {
-    static class Program
+    public static class Program
     {
-        static void Main(string[] args)
+        public static void Main(string[] args)
         {
             ZetafaxExchangeInstaller installer = new ZetafaxExchangeInstaller();
             installer.Context = new InstallContext(null, args.Where(arg => arg != "/u").ToArray());

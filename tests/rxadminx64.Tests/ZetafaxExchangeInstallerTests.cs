@@ -1,9 +1,8 @@
 using System;
-using System.Collections;
-using System.Configuration.Install;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using ZetafaxExchange.Examples;
 using Xunit;
 
 namespace ZetafaxExchange.Tests
@@ -36,7 +35,7 @@ namespace ZetafaxExchange.Tests
             Write("domain", "corp.example.com\n");
             Write("exchange", "OfflineAddressBook\tDefault\tIsDefault=True\nOfflineAddressBook\tSales\tIsDefault=False\n");
 
-            Run(false, "InstallDir=" + Path.Combine(home, "zetafax"));
+            Program.Main(new[] { "InstallDir=" + Path.Combine(home, "zetafax") });
 
             Assert.Equal(new[] { "pickup\t" + pickup + "\tZetafax Exchange Pickup Folder", "drop\t" + drop + "\tZetafax Exchange Drop Folder" }, Lines("shares"));
             Assert.Equal(new[] {
@@ -52,7 +51,7 @@ namespace ZetafaxExchange.Tests
         {
             Write("exchange", "OfflineAddressBook\tDefault\tIsDefault=True\n" + connector + "\tAddressSpaces=fax:*\nMailContact\tZetafax\tAlias=Zetafax\n");
 
-            Run(true);
+            Program.Main(new[] { "/u" });
 
             Assert.Equal(new[] { "OfflineAddressBook\tDefault\tIsDefault=True" }, Lines("exchange"));
         }
@@ -62,7 +61,7 @@ namespace ZetafaxExchange.Tests
         [Fact]
         public void InstallWithoutDomainInstallDirOrPickupValueStillSetsUpTheConnector()
         {
-            Run(false);
+            Program.Main(new string[0]);
 
             Assert.False(File.Exists(Path.Combine(home, "shares")));
             Assert.StartsWith(connector + "\t", Lines("exchange").Single());
@@ -73,7 +72,7 @@ namespace ZetafaxExchange.Tests
         {
             Write("domain", "corp\"$x\u201D.example");
 
-            Run(false);
+            Program.Main(new string[0]);
 
             Assert.Contains("OrganizationalUnit=corp\"$x\u201D.example/Users", Lines("exchange").Single(line => line.StartsWith("MailContact")));
         }
@@ -88,21 +87,6 @@ namespace ZetafaxExchange.Tests
             Assert.Equal("Fax Admin Zürich", RegKeyReaderX64.GetHKCUKeyValue("Software\\Zetafax", "User"));
             Assert.Equal(string.Empty, RegKeyReaderX64.GetHKLMKeyValue("Software\\Zetafax\\Missing", "path"));
             Assert.Equal(string.Empty, RegKeyReaderX64.GetHKCUKeyValue("Software\\Zetafax", "Missing"));
-        }
-
-        // Does what examples/InstallUtil does.
-        static void Run(bool uninstall, params string[] parameters)
-        {
-            ZetafaxExchangeInstaller installer = new ZetafaxExchangeInstaller();
-            installer.Context = new InstallContext(null, parameters);
-            Hashtable state = new Hashtable();
-            if (uninstall)
-                installer.Uninstall(null);
-            else
-            {
-                installer.Install(state);
-                installer.Commit(state);
-            }
         }
 
         void Write(string file, string text)
