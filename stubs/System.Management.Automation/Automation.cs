@@ -132,7 +132,7 @@ namespace System.Management.Automation.Runspaces
                 organisation.Remove(target);
             else if (verb == "Update")
             {
-                string updates = target.Find(field => field.StartsWith("Updates=", IgnoreCase));
+                string updates = target.Skip(2).FirstOrDefault(field => field.StartsWith("Updates=", IgnoreCase));
                 SetField(target, "Updates", (updates == null ? 1 : int.Parse(updates.Substring(8)) + 1).ToString());
             }
             else
