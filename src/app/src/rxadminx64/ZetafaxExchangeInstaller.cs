@@ -170,8 +170,8 @@ namespace ZetafaxExchange
                 parameters["Path"] = path;
                 parameters["Type"] = 0;
 
-                ManagementBaseObject managementBaseObject = managementClass.InvokeMethod("Create", parameters, null);
-                if ((uint)managementBaseObject.Properties["ReturnValue"].Value != 0)
+                ManagementBaseObject result = managementClass.InvokeMethod("Create", parameters, null);
+                if ((uint)result.Properties["ReturnValue"].Value != 0)
                 {
                     Context.LogMessage("ZetafaxExchangeInstall: Error sharing folder: " + name);
                 }
