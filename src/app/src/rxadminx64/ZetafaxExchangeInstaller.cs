@@ -100,7 +100,7 @@ namespace ZetafaxExchange
 
                     //powershell to remove zetafax fax contact
                     pipeline.Commands.AddScript("Remove-MailContact -Identity \"Zetafax\" -Confirm:$False");
-                    pipeline.Commands.AddScript(String.Format("Remove-foreignconnector –Identity \"Zetafax Exchange Connector {0}\" -Confirm:$False", SystemInformation.ComputerName, Context.Parameters["drop"]));
+                    pipeline.Commands.AddScript(String.Format("Remove-foreignconnector –Identity \"Zetafax Exchange Connector {0}\" -Confirm:$False", SystemInformation.ComputerName));
 
                     //invoke powershell commands
                     pipeline.Invoke();
