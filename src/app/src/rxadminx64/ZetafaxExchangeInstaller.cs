@@ -120,11 +120,9 @@ namespace ZetafaxExchange
 
         private string GetDropFolder()
         {
-            string dropFolder;
             try
             {
-                dropFolder = Path.Combine(Context.Parameters["InstallDir"].ToString(), "drop");
-                return dropFolder;
+                return Path.Combine(Context.Parameters["InstallDir"].ToString(), "drop");
             }
             catch (Exception e)
             {
@@ -195,7 +193,7 @@ namespace ZetafaxExchange
                 {
                     if ((computerSystem["partofdomain"] != null) && ((bool)computerSystem["partofdomain"]))
                     {
-                        return (computerSystem["domain"].ToString());
+                        return computerSystem["domain"].ToString();
                     }
                 }
             }
@@ -275,7 +273,7 @@ namespace ZetafaxExchange
                                 break;
                         }
                     }
-                    if (isDefault == true)
+                    if (isDefault)
                     {
                         defaultAddressBook = addressbookName;
                         break;
